@@ -199,6 +199,7 @@ namespace RestoreAssetDevices
                     }
                     //   we found the object
                     ParentId = (int) id;
+                    isFirst = false;
                 } 
             }
 
@@ -656,7 +657,7 @@ namespace RestoreAssetDevices
                     // Add the object ot the existing object
                     obj.AddObject(child);
                     // now recurse into this object for subobjects
-                    ParseSubsystemGroups(grp, child, hierarchy + obj.m_ObjectName + "|");
+                    ParseSubsystemGroups(grp, child, hierarchy + instance + "|");
                 }
             }
             // now process attributes
@@ -734,10 +735,10 @@ namespace RestoreAssetDevices
                     xmlTxtRdr.MoveToNextAttribute(); 
                 } 
             }
-            // Every node after the start element is copied verbatim until the reader runs out. The
-            // whole remainder of the message, including the closing DevInfo tag's content, ends up
-            // inside the caller's Event element.
-            while (xmlTxtRdr.Read()) 
+            // Every child node of the element is copied verbatim into the caller's element. WriteNode
+            // itself moves the reader on to the next sibling, up to the element's end tag.
+            xmlTxtRdr.Read();
+            while (xmlTxtRdr.NodeType != XmlNodeType.EndElement && !xmlTxtRdr.EOF) 
             { 
                  xmlTxtWrtr.WriteNode(xmlTxtRdr, true); 
             }
@@ -763,6 +764,8 @@ namespace RestoreAssetDevices
             objrdr1.Close();
 
             Console.WriteLine("loaded Msgs Count = " + AssetMessages.Rows.Count.ToString());
+            if (AssetMessages.Rows.Count == 0)
+                return 0;
             // Initialize XML Text Reader to parse the XML document 
             StringReader theReader = new StringReader(AssetMessages.Rows[0]["AssetMessage"].ToString()); 
             XmlTextReader xmlReader = new XmlTextReader(theReader);
@@ -772,7 +775,7 @@ namespace RestoreAssetDevices
             // the XML being rewritten belongs to row i-1, which is why i is stepped back before
             // the delete and insert and forward again afterwards. For example, on the first pass
             // with i=1 the reader holds row 0, and i is briefly 0 while row 0 is replaced.
-            for( int i=1; i<AssetMessages.Rows.Count; i++)
+            for( int i=1; i<=AssetMessages.Rows.Count; i++)
             {
                 TextWriter mWriter = new StringWriter();
                 XmlTextWriter xmlTxtWriter = new XmlTextWriter(mWriter);
@@ -819,10 +822,13 @@ namespace RestoreAssetDevices
                     i++;
                     repaired++;
                 }
-                // This reopens the reader on row i for the next pass. The last row is loaded only
-                // after the final pass has run, so its message is never examined.
-                theReader = new StringReader(AssetMessages.Rows[i]["AssetMessage"].ToString()); 
-                xmlReader = new XmlTextReader(theReader);
+                // This reopens the reader on row i for the next pass, the last pass having examined
+                // the last row.
+                if (i < AssetMessages.Rows.Count)
+                {
+                    theReader = new StringReader(AssetMessages.Rows[i]["AssetMessage"].ToString()); 
+                    xmlReader = new XmlTextReader(theReader);
+                }
             }
 
             Console.WriteLine("Fixed " + repaired + " entries in AssetHistory Table");
@@ -865,10 +871,10 @@ namespace RestoreAssetDevices
             { 
                 Console.WriteLine("FixUp Asset History Table...");
                    int retVal = DevInfoToEventFixup(sqlConn);
-                   // The message is printed, but the code does not exit here.
                    if (retVal < 1)
                    {
                        Console.WriteLine("AssetHistory table must be restored before rebuilding devices.  Exiting...");
+                       return;
                    }
                    if (Rebuild)
                    {
