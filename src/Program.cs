@@ -822,13 +822,11 @@ namespace RestoreAssetDevices
                     i++;
                     repaired++;
                 }
-                // This reopens the reader on row i for the next pass, the last pass having examined
-                // the last row.
-                if (i < AssetMessages.Rows.Count)
-                {
-                    theReader = new StringReader(AssetMessages.Rows[i]["AssetMessage"].ToString()); 
-                    xmlReader = new XmlTextReader(theReader);
-                }
+                // This reopens the reader on row i for the next pass. After the last row there is none.
+                if (i == AssetMessages.Rows.Count)
+                    break;
+                theReader = new StringReader(AssetMessages.Rows[i]["AssetMessage"].ToString()); 
+                xmlReader = new XmlTextReader(theReader);
             }
 
             Console.WriteLine("Fixed " + repaired + " entries in AssetHistory Table");

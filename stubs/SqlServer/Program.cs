@@ -355,8 +355,7 @@ class Session
         var file = Path.Combine(data, database + ".db");
         if (!File.Exists(file))
             throw new Exception($"Database '{database}' does not exist. Make sure that the name is entered correctly.");
-        if (!attached.Contains(database))
+        if (attached.Add(database))
             Command("ATTACH DATABASE @file AS " + database, new() { ["@file"] = file }).ExecuteNonQuery();
-        attached.Add(database);
     }
 }
