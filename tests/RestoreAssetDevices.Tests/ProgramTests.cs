@@ -220,11 +220,13 @@ public sealed class ProgramTests : IClassFixture<Realm>, IDisposable
     {
         Idrs("INSERT INTO Devices (UniqueIdentifier, ModelID, DeviceName) VALUES ('OLD', 1, 'Old')");
         History(1, "N1", "2026-01-01 00:00:00", "<Event>" + Identity("N1", "M") + "</Event>");
+        History(2, "OLD", "2026-01-01 00:00:00", "<Event>" + Identity("OLD", "M") + "</Event>");
 
         var (_, output) = RunOnInstance();
 
         Assert.Contains("Rebuilding Device DB...", output);
         Assert.DoesNotContain("Clearing Device DB...", output);
+        Assert.Contains("**** Device =  Duplicated", output);
         Assert.Equal(new[] { "N1", "OLD" }, Idrs("SELECT UniqueIdentifier FROM Devices ORDER BY 1"));
         Assert.Equal(new[] { "SS_Client|", "Identity|SS_Client", "Ready-to-Work|SS_Client" }, Idrs(ObjectsWithParents));
     }
