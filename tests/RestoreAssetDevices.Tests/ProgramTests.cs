@@ -124,12 +124,13 @@ public sealed class ProgramTests : IClassFixture<Realm>, IDisposable
     const string Values = "SELECT d.UniqueIdentifier, o.ObjectName, a.AttributeName, v.Instance, v.AttributeValue FROM AttributeValues v " +
         "JOIN Devices d ON d.DeviceID = v.DeviceID JOIN Attributes a ON a.AttributeID = v.AttributeID JOIN Objects o ON o.ObjectID = a.ObjectID ORDER BY 1, 2, 3";
 
+    const string Licence = "FEATURE_A;2026.01;31-dec-2027;5;opts;Issuer;Notice;0;0;FID1;RH1;L1;2;2026-03-01 10:00:00;1;none;H1";
+
     void ConsoleDatabase(params string[] rows)
     {
         Sql("SystemMonitor", "CREATE TABLE NetworkDevices (UniqueID nvarchar(50), UidFamily nvarchar(50), Name nvarchar(50))");
-        foreach (var row in rows)
-            Sql("SystemMonitor", "INSERT INTO NetworkDevices VALUES (@uid, @family, @name)",
-                ("@uid", row.Split(';')[0]), ("@family", row.Split(';')[1]), ("@name", row.Split(';')[2]));
+        foreach (var fields in rows.Select(row => row.Split(';')))
+            Sql("SystemMonitor", "INSERT INTO NetworkDevices VALUES (@uid, @family, @name)", ("@uid", fields[0]), ("@family", fields[1]), ("@name", fields[2]));
     }
 
     void History(int id, string uid, string time, string message) =>
@@ -174,7 +175,7 @@ public sealed class ProgramTests : IClassFixture<Realm>, IDisposable
     {
         Input("IdrsDatabaseVersion.txt", "IDRS,3.40");
         Input("Licenses.bak",
-            "FEATURE_A;2026.01;31-dec-2027;5;opts;Issuer;Notice;0;0;FID1;RH1;L1;2;2026-03-01 10:00:00;1;none;H1",
+            Licence,
             "FEATURE_B;bad");
 
         var (_, output) = RunOnInstance();
@@ -249,7 +250,7 @@ public sealed class ProgramTests : IClassFixture<Realm>, IDisposable
     public void RebuildStopsWithoutClearingWhenTheHistoryIsEmpty()
     {
         Idrs("INSERT INTO Devices (UniqueIdentifier, ModelID, DeviceName) VALUES ('OLD', 1, 'Old')");
-        Input("Licenses.bak", "FEATURE_A;2026.01;31-dec-2027;5;opts;Issuer;Notice;0;0;FID1;RH1;L1;2;2026-03-01 10:00:00;1;none;H1");
+        Input("Licenses.bak", Licence);
 
         var (_, output) = RunOnInstance("-rebuild");
 
