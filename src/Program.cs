@@ -289,7 +289,6 @@ namespace RestoreAssetDevices
             addLicense.Parameters.AddWithValue("@recordhash", RecordHash);
             if(addLicense.ExecuteNonQuery() != 1)
                 return -1;
-            ++g_iLicensesAdded;
             id = checkLicense.ExecuteScalar();
             if(id != null)
                 return (int) id;
