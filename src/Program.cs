@@ -525,7 +525,7 @@ namespace RestoreAssetDevices
             DataTable Devices = new DataTable("Devices");
             // Set Timeout infinite 
             SelectHistory.CommandTimeout = 0;
-            SqlDataReader objrdr1 = (SqlDataReader) SelectHistory.ExecuteReader();
+            SqlDataReader objrdr1 = SelectHistory.ExecuteReader();
             Devices.Load(objrdr1);
             Console.WriteLine("loaded Models Count = " + Devices.Rows.Count.ToString());
             for(int i = 0;i < Devices.Rows.Count;i++)
@@ -606,7 +606,7 @@ namespace RestoreAssetDevices
                                     XmlAttribute isAsset = grp.Attributes["Asset"];
                                     // A subsystem group is skipped only when its Asset attribute
                                     // is exactly the lowercase string true.
-                                    if(isAsset != null ? (isAsset.Value.ToString().CompareTo("true") == 0) : false)
+                                    if(isAsset != null ? (isAsset.Value.CompareTo("true") == 0) : false)
                                         continue;
                                     // the instance would be the subsystem name
                                     string instance = grp.Attributes["Instance"].Value;
@@ -674,7 +674,6 @@ namespace RestoreAssetDevices
                     // Value field. An item without a Value field throws.
                     IDRS_Attribute attr = new IDRS_Attribute(item.Attributes["Instance"].Value);
                     XmlNode valNode = item.SelectSingleNode("Field[@Name='Value']");
-                    XmlNode typeNode = item.SelectSingleNode("Field[@Name='Type']");
                     attr.AddValue(valNode.InnerText);
                     Obj.AddAttribute(attr);
                 }
@@ -758,7 +757,7 @@ namespace RestoreAssetDevices
                 return 0;
             }
             DataTable AssetMessages = new DataTable("Msgs");
-            SqlDataReader objrdr1 = (SqlDataReader) SelectDevInfo.ExecuteReader();   // load all messages in datatable
+            SqlDataReader objrdr1 = SelectDevInfo.ExecuteReader();   // load all messages in datatable
             AssetMessages.Load(objrdr1);
             objrdr1.Close();
 
