@@ -391,7 +391,6 @@ namespace RestoreAssetDevices
         // return 0 if versions match, nonzero if not
         private static int CheckDBVersion(SqlConnection sqlConn, string name, string version)
         {
-            int retVal;
             try
             {
                 if(File.Exists(Environment.ExpandEnvironmentVariables("%SystemRoot%\\TEMP\\SSDBBackup\\IdrsDatabaseVersion.txt")))
@@ -424,8 +423,7 @@ namespace RestoreAssetDevices
             catch (SqlException ex)
             {
                 Console.WriteLine(ex.ToString());
-                retVal = -2;
-                return retVal;
+                return -2;
             }
 
             // A missing file or a missing entry returns -1, which Main treats like an older
@@ -894,46 +892,38 @@ namespace RestoreAssetDevices
                             break;
                         try
                         {
-                            int retVal;
-
                             // The fields are: 0 unique id, 1 name, 2 type, 3 family, 4 model, 5
                             // object, 6 hierarchy, 7 attribute, 8 instance, 9 value. A missing
                             // field or a non-numeric instance lands in the catch and skips only
                             // this line.
                             string [] restoreData = line.Split(new char[] {';'});
-                            retVal = getDeviceType(restoreData[2]);
-                            if(retVal == -1)
+                            int deviceType = getDeviceType(restoreData[2]);
+                            if(deviceType == -1)
                                 continue;
-                            int deviceType = retVal;
 
                             // Grab Family from the console db if can't make do with the asset history version
                             string devFamily = GetFamilyFromConsoleDB(restoreData[0]);
                             if(devFamily == null)
                                 devFamily = restoreData[3];
-                            retVal = getFamily(devFamily, deviceType);
-                            if(retVal == -1)
+                            int family = getFamily(devFamily, deviceType);
+                            if(family == -1)
                                 continue;
-                            int family = retVal;
 
-                            retVal = getModelId(restoreData[4], family);
-                            if(retVal == -1)
+                            int model = getModelId(restoreData[4], family);
+                            if(model == -1)
                                 continue;
-                            int model = retVal;
 
-                            retVal = getDeviceId(restoreData[0], restoreData[1], model);
-                            if(retVal == -1)
+                            int deviceId = getDeviceId(restoreData[0], restoreData[1], model);
+                            if(deviceId == -1)
                                 continue;
-                            int deviceId = retVal;
 
-                            retVal = getObjectID(restoreData[5], restoreData[6]);
-                            if(retVal == -1)
+                            int objectId = getObjectID(restoreData[5], restoreData[6]);
+                            if(objectId == -1)
                                 continue;
-                            int objectId = retVal;
 
-                            retVal = getAttributeID(restoreData[7], objectId);
-                            if(retVal == -1)
+                            int attrId = getAttributeID(restoreData[7], objectId);
+                            if(attrId == -1)
                                 continue;
-                            int attrId = retVal;
 
                             AddAttributeValue(deviceId, Int32.Parse(restoreData[8]), attrId, restoreData[9]);
                         }
@@ -960,23 +950,20 @@ namespace RestoreAssetDevices
                             break;
                         try
                         {
-                            int retVal;
                             // The fields are 0–10 licence data, 11 device unique id, 12 count, 13
                             // assigned date, 14 locked count, 15 pending action and 16 hash.
                             string [] restoreData = line.Split(new char[] {';'});
 
-                            retVal = getLicenseID(restoreData[0], restoreData[1], restoreData[2], Int32.Parse(restoreData[3]), restoreData[4], restoreData[5], restoreData[6],
+                            int licenseID = getLicenseID(restoreData[0], restoreData[1], restoreData[2], Int32.Parse(restoreData[3]), restoreData[4], restoreData[5], restoreData[6],
                                 Int32.Parse(restoreData[7]), Int32.Parse(restoreData[8]), restoreData[9], restoreData[10]);
-                            if(retVal == -1)
+                            if(licenseID == -1)
                                 continue;
-                            int licenseID = retVal;
 
                             // If the device is not already present, it is created with model 0 and
                             // no name.
-                            retVal = getDeviceId(restoreData[11], null, 0);
-                            if(retVal == -1)
+                            int deviceId = getDeviceId(restoreData[11], null, 0);
+                            if(deviceId == -1)
                                 continue;
-                            int deviceId = retVal;
 
                             AddClientLicense(deviceId, licenseID, Int32.Parse(restoreData[12]), DateTime.Parse(restoreData[13]), Int32.Parse(restoreData[14]), restoreData[15], restoreData[16]);
                         }
