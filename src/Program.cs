@@ -523,8 +523,8 @@ namespace RestoreAssetDevices
             DataTable Devices = new DataTable("Devices");
             // Set Timeout infinite 
             SelectHistory.CommandTimeout = 0;
-            SqlDataReader objrdr1 = SelectHistory.ExecuteReader();
-            Devices.Load(objrdr1);
+            SqlDataReader historyReader = SelectHistory.ExecuteReader();
+            Devices.Load(historyReader);
             Console.WriteLine("loaded Models Count = " + Devices.Rows.Count.ToString());
             for(int i = 0;i < Devices.Rows.Count;i++)
             {
@@ -743,11 +743,11 @@ namespace RestoreAssetDevices
         // Fix up AssetMessages enties stored as "DevInfo" to "Event"
         private static int DevInfoToEventFixup(SqlConnection conn)
         {
-            SqlCommand SelectDevInfo = null;
+            SqlCommand historyCommand = null;
             int repaired = 0;
             try
             {
-                SelectDevInfo = new SqlCommand("Select * from AssetHistory", conn);
+                historyCommand = new SqlCommand("Select * from AssetHistory", conn);
             }
             catch
             {
@@ -755,9 +755,9 @@ namespace RestoreAssetDevices
                 return 0;
             }
             DataTable AssetMessages = new DataTable("Msgs");
-            SqlDataReader objrdr1 = SelectDevInfo.ExecuteReader();   // load all messages in datatable
-            AssetMessages.Load(objrdr1);
-            objrdr1.Close();
+            SqlDataReader historyReader = historyCommand.ExecuteReader();   // load all messages in datatable
+            AssetMessages.Load(historyReader);
+            historyReader.Close();
 
             Console.WriteLine("loaded Msgs Count = " + AssetMessages.Rows.Count.ToString());
             if (AssetMessages.Rows.Count == 0)
@@ -789,10 +789,10 @@ namespace RestoreAssetDevices
                     // Delete DevInfo Line
                     try
                     {
-                        SelectDevInfo.CommandText = "DELETE FROM AssetHistory WHERE(HistoryID = @historyid)";
-                        SelectDevInfo.Parameters.Clear();
-                        SelectDevInfo.Parameters.AddWithValue("@historyid", AssetMessages.Rows[i]["HistoryID"]);
-                        SelectDevInfo.ExecuteNonQuery();
+                        historyCommand.CommandText = "DELETE FROM AssetHistory WHERE(HistoryID = @historyid)";
+                        historyCommand.Parameters.Clear();
+                        historyCommand.Parameters.AddWithValue("@historyid", AssetMessages.Rows[i]["HistoryID"]);
+                        historyCommand.ExecuteNonQuery();
                     }
                     catch
                     {
@@ -802,13 +802,13 @@ namespace RestoreAssetDevices
                     try
                     {
                         // Write corrected string to DB
-                        SelectDevInfo.CommandText = "Insert INTO AssetHistory (HistoryID, UniqueID, ServerTimeStamp, AssetMessage) VALUES(@historyid, @uniqueid, @timestamp, @message)";
-                        SelectDevInfo.Parameters.Clear();
-                        SelectDevInfo.Parameters.AddWithValue("@historyid", AssetMessages.Rows[i]["HistoryID"]);
-                        SelectDevInfo.Parameters.AddWithValue("@uniqueid", AssetMessages.Rows[i]["UniqueID"]);
-                        SelectDevInfo.Parameters.AddWithValue("@timestamp", AssetMessages.Rows[i]["ServerTimeStamp"]);
-                        SelectDevInfo.Parameters.AddWithValue("@message", mWriter.ToString());
-                        SelectDevInfo.ExecuteNonQuery();
+                        historyCommand.CommandText = "Insert INTO AssetHistory (HistoryID, UniqueID, ServerTimeStamp, AssetMessage) VALUES(@historyid, @uniqueid, @timestamp, @message)";
+                        historyCommand.Parameters.Clear();
+                        historyCommand.Parameters.AddWithValue("@historyid", AssetMessages.Rows[i]["HistoryID"]);
+                        historyCommand.Parameters.AddWithValue("@uniqueid", AssetMessages.Rows[i]["UniqueID"]);
+                        historyCommand.Parameters.AddWithValue("@timestamp", AssetMessages.Rows[i]["ServerTimeStamp"]);
+                        historyCommand.Parameters.AddWithValue("@message", mWriter.ToString());
+                        historyCommand.ExecuteNonQuery();
                     }
                     catch
                     {
